@@ -1,0 +1,39 @@
+using HarmonyLib;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.SandBox.CampaignBehaviors;
+using TaleWorlds.CampaignSystem.SandBox.GameComponents;
+using TaleWorlds.Core.ImageIdentifiers;
+using TaleWorlds.CampaignSystem.Extensions;
+using TaleWorlds.Core;
+using TaleWorlds.CampaignSystem.GameMenus;
+using TaleWorlds.CampaignSystem.Actions;
+using TaleWorlds.CampaignSystem.GameComponents;
+using TaleWorlds.Library;
+using JusAdBellum.SupportingElements;
+using HarmonyLib;
+using JusAdBellum.Patches;
+
+namespace JusAdBellum.Patches
+{
+    [HarmonyPatch(typeof(TaleWorlds.CampaignSystem.SandBox.CampaignBehaviors.CraftingCampaignBehavior))]
+    internal class CraftingCampaignBehaviorPatches
+    {
+        /// <summary>
+        /// Replaces the original entirely (returns false). Starting from the culture's basic troop,
+        /// it climbs tier upgrade steps, picking a random branch at each step.
+        /// </summary>
+        [HarmonyPrefix] [HarmonyPatch("GiveTroopToNobleAtWeaponTier")] private static bool GiveTroopToNobleAtWeaponTierPatch (int tier, Hero noble)
+        {
+            CharacterObject unit = noble.Culture.BasicTroop;
+            for (int i = 0; i < tier; i++)
+            {
+                // Stops early when a troop has no upgrade list, so the result can sit below the
+                // requested tier.
+                if (unit.UpgradeTargets == null) break;
+                unit = unit.UpgradeTargets.GetRandomElement();
+            }
+            noble.PartyBelongedTo.AddElementToMemberRoster(unit, 1, false);
+            return false;
+        }
+    }
+}
