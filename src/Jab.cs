@@ -136,9 +136,10 @@ namespace JusAdBellum
 
         protected override void OnSubModuleLoad()
         {
-            FileLog.logPath = BasePath.Name + "Modules/JusAdBellum/LoggingLoggerLoggedLog.log";
+            Environment.SetEnvironmentVariable("HARMONY_LOG_FILE", BasePath.Name + "Modules/JusAdBellum/LoggingLoggerLoggedLog.log");
             // Removes the previous session's log so it only holds this run.
             File.Delete(BasePath.Name + "Modules/JusAdBellum/LoggingLoggerLoggedLog.log");
+            descriptorList.AddRange(MainCultures.Descriptors);
             H.PatchAll();
         }
 

@@ -8,6 +8,8 @@ using TaleWorlds.MountAndBlade;
 
 namespace JusAdBellum.Extensions
 {
+    public enum JLT { Core, Units, AIRecruitment, RecruitmentUI, UpdateRecruits, Debug, numberOfVolunteers, TutorialPatches }
+
     internal class WeightedRandom
     {
         /// <summary>
@@ -120,13 +122,14 @@ namespace JusAdBellum.Extensions
             }
             catch
             {
-                result = "error no arg given";
+                return "error no arg given";
             }
 
-            // A failed parse still sets RouteTo to its default, TO_FILE. A missing argument ends
-            // with the error message for a wrong value.
-            if (!Enum.TryParse(input, out RouteTo))
-                result = "wrong enum value " + input;
+            // A missing argument returns its own message, and only a value that parses changes
+            // RouteTo.
+            if (!Enum.TryParse(input, out LogRouting route))
+                return "wrong enum value " + input;
+            RouteTo = route;
             return result;
         }
     }

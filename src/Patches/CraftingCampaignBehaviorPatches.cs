@@ -1,15 +1,9 @@
 using HarmonyLib;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.SandBox.CampaignBehaviors;
-using TaleWorlds.CampaignSystem.SandBox.GameComponents;
-using TaleWorlds.Core.ImageIdentifiers;
-using TaleWorlds.CampaignSystem.Extensions;
 using TaleWorlds.Core;
 using TaleWorlds.CampaignSystem.GameMenus;
-using TaleWorlds.CampaignSystem.Actions;
-using TaleWorlds.CampaignSystem.GameComponents;
 using TaleWorlds.Library;
-using JusAdBellum.SupportingElements;
 using HarmonyLib;
 using JusAdBellum.Patches;
 

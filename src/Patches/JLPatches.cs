@@ -6,7 +6,7 @@ using TaleWorlds.CampaignSystem;
 using TaleWorlds.Core;
 using TaleWorlds.ObjectSystem;
 using StoryMode.Behaviors;
-using static JusAdBellum.CultureUnitLists;
+using JusAdBellum.CultureUnitLists;
 using TaleWorlds.Library;
 using TaleWorlds.CampaignSystem.SandBox.CampaignBehaviors;
 using StoryMode;
