@@ -47,6 +47,26 @@ namespace JusAdBellum.Tests
         public static int Count(MobileParty party, string troop) => party.MemberRoster.Troops.GetValueOrDefault(Get<CharacterObject>(troop));
 
         public static string Log() => File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
+
+        /// <summary>
+        /// Runs the action and gives back what it printed on the screen; the log goes back to the file.
+        /// </summary>
+        public static string Screen(Action action)
+        {
+            TextWriter stdout = Console.Out;
+            var screen = new StringWriter();
+            Console.SetOut(screen);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+                CommandLineFunctionality.CallFunction("jas.routeLogs TO_FILE");
+            }
+            return screen.ToString();
+        }
     }
 
     public class JobTests
@@ -219,31 +239,17 @@ namespace JusAdBellum.Tests
         public void J12_ConsoleRoutesTheModsLogToTheScreenNowhereOrTheFile()
         {
             TestGame.Start();
-            TextWriter stdout = Console.Out;
-            var screen = new StringWriter();
-            Console.SetOut(screen);
-            try
+            Action routeAndRestart(string route) => () =>
             {
-                Assert.Equal("success", CommandLineFunctionality.CallFunction("jas.routeLogs ON_SCREEN"));
+                Assert.Equal("success", CommandLineFunctionality.CallFunction("jas.routeLogs " + route));
                 TestGame.Start();
-                Assert.Contains("Core :: cleared numberOfVolunteers 6", screen.ToString());
-
-                Assert.Equal("success", CommandLineFunctionality.CallFunction("jas.routeLogs TO_DEV_NULL"));
-                string screenBefore = screen.ToString(), fileBefore = TestGame.Log();
-                TestGame.Start();
-                Assert.Equal(screenBefore, screen.ToString());
-                Assert.Equal(fileBefore, TestGame.Log());
-
-                Assert.Equal("success", CommandLineFunctionality.CallFunction("jas.routeLogs TO_FILE"));
-                TestGame.Start();
-                Assert.Equal(screenBefore, screen.ToString());
-                Assert.EndsWith("Core :: cleared numberOfVolunteers 6\n", TestGame.Log());
-            }
-            finally
-            {
-                Console.SetOut(stdout);
-                CommandLineFunctionality.CallFunction("jas.routeLogs TO_FILE");
-            }
+            };
+            string file = TestGame.Log();
+            Assert.Contains("Core :: cleared numberOfVolunteers 6", TestGame.Screen(routeAndRestart("ON_SCREEN")));
+            Assert.Empty(TestGame.Screen(routeAndRestart("TO_DEV_NULL")));
+            Assert.Equal(file, TestGame.Log());
+            Assert.Empty(TestGame.Screen(routeAndRestart("TO_FILE")));
+            Assert.EndsWith("Core :: cleared numberOfVolunteers 6\n", TestGame.Log());
         }
     }
 }

@@ -1,7 +1,6 @@
 using JusAdBellum.CultureUnitLists;
 using JusAdBellum.Extensions;
 using System;
-using System.IO;
 using System.Linq;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.GameMenus;
@@ -79,22 +78,14 @@ namespace JusAdBellum.Tests
         public void RouteLogsAnswersAMissingOrWrongValueAndKeepsTheRouting()
         {
             TestGame.Start();
-            TextWriter stdout = Console.Out;
-            var screen = new StringWriter();
-            Console.SetOut(screen);
-            try
+            string shown = TestGame.Screen(() =>
             {
                 CommandLineFunctionality.CallFunction("jas.routeLogs ON_SCREEN");
                 Assert.Equal("error no arg given", CommandLineFunctionality.CallFunction("jas.routeLogs"));
                 Assert.Equal("wrong enum value SIDEWAYS", CommandLineFunctionality.CallFunction("jas.routeLogs SIDEWAYS"));
                 TestGame.Start();
-                Assert.Contains("Core :: cleared numberOfVolunteers", screen.ToString());
-            }
-            finally
-            {
-                Console.SetOut(stdout);
-                CommandLineFunctionality.CallFunction("jas.routeLogs TO_FILE");
-            }
+            });
+            Assert.Contains("Core :: cleared numberOfVolunteers", shown);
         }
     }
 }

@@ -60,7 +60,7 @@ while ((line = Console.ReadLine()) != null)
                 var townVisit = Campaign.Current.GetCampaignBehavior<PlayerTownVisitCampaignBehavior>();
                 MenuCallbackArgs option = townVisit.ForceVolunteers(Get<Settlement>(w[1]));
                 var hostileActions = (Dictionary<string, CampaignTime>)typeof(PlayerTownVisitCampaignBehavior).GetField("_villageLastHostileActionTimeDictionary", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(townVisit);
-                Console.WriteLine($"force volunteers enabled: {option.IsEnabled}, tooltip: {option.Tooltip}; menu: {GameMenu.CurrentMenuId}; encounter: {(PlayerEncounter.Current == null ? "finalized" : "open")}; last hostile action: {(hostileActions.TryGetValue(w[1], out CampaignTime time) ? time : "none")}");
+                Console.WriteLine($"force volunteers enabled: {option.IsEnabled}, tooltip: {option.Tooltip}; menu: {GameMenu.CurrentMenuId}; encounter open: {PlayerEncounter.Current != null}; last hostile action: {(hostileActions.TryGetValue(w[1], out CampaignTime time) ? time : "none")}");
                 Roster(MobileParty.MainParty);
                 break;
             case "craft":
