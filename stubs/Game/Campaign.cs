@@ -181,7 +181,6 @@ namespace TaleWorlds.CampaignSystem
         public MobileParty PartyBelongedTo;
         public MobileParty PartyBelongedToAsPrisoner;
         public Settlement HomeSettlement;
-        public bool IsNotable;
         public float Power;
         public CharacterObject[] VolunteerTypes = new CharacterObject[6];
 
@@ -198,6 +197,8 @@ namespace TaleWorlds.CampaignSystem
 
         public Settlement CurrentSettlement => PartyBelongedTo != null ? PartyBelongedTo.CurrentSettlement : stayingInSettlement;
 
+        public bool IsNotable => HomeSettlement != null;
+
         public bool CanHaveRecruits => IsNotable;
 
         public override void Deserialize(MBObjectManager objectManager, XElement node)
@@ -206,7 +207,6 @@ namespace TaleWorlds.CampaignSystem
             Culture = objectManager.GetObject<CultureObject>((string)node.Attribute("culture"));
             Clan = objectManager.GetObject<Clan>((string)node.Attribute("clan"));
             HomeSettlement = objectManager.GetObject<Settlement>((string)node.Attribute("settlement"));
-            IsNotable = HomeSettlement != null;
             Power = (float?)node.Attribute("power") ?? 0;
         }
     }

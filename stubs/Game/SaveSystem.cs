@@ -122,8 +122,9 @@ namespace TaleWorlds.SaveSystem
         private static IEnumerable<(FieldInfo field, string id)> SavedFields(Type type)
         {
             return type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                .Where(f => f.GetCustomAttribute<SaveableFieldAttribute>() != null)
-                .Select(f => (f, f.GetCustomAttribute<SaveableFieldAttribute>().LocalSaveId.ToString()));
+                .Select(f => (field: f, saved: f.GetCustomAttribute<SaveableFieldAttribute>()))
+                .Where(f => f.saved != null)
+                .Select(f => (f.field, f.saved.LocalSaveId.ToString()));
         }
 
         private static void CheckDefined(Type type)
