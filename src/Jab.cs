@@ -57,9 +57,9 @@ namespace JusAdBellum
                 for (int tier = 3; tier < 7; tier++)
                 {
                     unitDisposition = Enumerator.Current.Value.GetDispositionForClan(tier, Enumerator.Current.Key);
-                    // Shares must sum to exactly 1. Any mismatch throws and stops campaign
-                    // initialization.
-                    if (unitDisposition.Sum() != 1)
+                    // Shares must sum to 1, up to float rounding. Any other sum throws and stops
+                    // campaign initialization.
+                    if (Math.Abs(unitDisposition.Sum() - 1) > 0.0001f)
                         throw new Exception(String.Format("disposition does not equal 1, Clan Culture: {0}, clan tier: {1}", Enumerator.Current.Key.Name, tier));
                     // The array index is cast straight to UnitType, so share order must follow the
                     // UnitType enum order.
@@ -70,7 +70,7 @@ namespace JusAdBellum
                     }
                 }
                 unitDisposition = Enumerator.Current.Value.GetDispositionForClan(0, merc);
-                if (unitDisposition.Sum() != 1)
+                if (Math.Abs(unitDisposition.Sum() - 1) > 0.0001f)
                     throw new Exception(String.Format("disposition does not equal 1 for mercenary, Culture: {0}, clan tier: {1}", Enumerator.Current.Key.Name, 0));
                 for (int i = 0; i < unitDisposition.Length; i++)
                 {

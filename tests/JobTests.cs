@@ -100,6 +100,8 @@ namespace JusAdBellum.Tests
         public void J3_DailyGrowthFillsPoolsAndNoblesOnlyForEliteNotablesOutsideRebellion()
         {
             TestGame.Start();
+            Hero powerless = TestGame.Get<Hero>("notable_town_2");
+            powerless.Power = 0;
             foreach (Volunteers pool in Jab.Nov.Values)
                 pool.pesants = 0;
             Town town = Settlement.Find("town_E1").Town;
@@ -110,7 +112,8 @@ namespace JusAdBellum.Tests
             town.InRebelliousState = false;
             for (int day = 0; day < 10; day++)
                 Campaign.Current.DailyTick();
-            Assert.All(Jab.Nov.Values, v => Assert.InRange(v.pesants, 1, Jab.MAX_PESANT_RECRUITS));
+            Assert.All(Jab.Nov.Where(n => n.Key != powerless), n => Assert.InRange(n.Value.pesants, 1, Jab.MAX_PESANT_RECRUITS));
+            Assert.Equal(0, Jab.Nov[powerless].pesants);
             Assert.Equal(Jab.MAX_NOBLE_RECRUITS, Jab.Nov[TestGame.Get<Hero>("notable_olvia")].nobles);
             Assert.Equal(0, Jab.Nov[TestGame.Get<Hero>("notable_pella")].nobles);
             Assert.Equal(0, Jab.Nov[TestGame.Get<Hero>("notable_town_1")].nobles);
@@ -160,6 +163,14 @@ namespace JusAdBellum.Tests
             garrison.AddToCounts(TestGame.Get<CharacterObject>("imperial_recruit"), 30);
             Campaign.Current.DailyTick();
             Assert.InRange(garrison.TotalManCount, 60, 61);
+
+            TestGame.Start();
+            Settlement town = Settlement.Find("town_E1");
+            Behavior<RecruitmentCampaignBehavior>().OnSettlementEntered(town.Town.GarrisonParty, town);
+            Assert.InRange(town.Town.GarrisonParty.MemberRoster.TotalManCount, 51, 60);
+            Assert.Equal(town.Town.GarrisonParty.MemberRoster.TotalManCount - 50, 16 - town.Notables.Sum(n => Jab.Nov[n].pesants + Jab.Nov[n].nobles));
+            town.Town.GarrisonParty = null;
+            Campaign.Current.DailyTick();
         }
 
         [Fact]
@@ -179,6 +190,9 @@ namespace JusAdBellum.Tests
             Assert.Equal("day 0", hostileActions["village_E1_1"].ToString());
             Assert.Equal("village", GameMenu.CurrentMenuId);
             Assert.Null(PlayerEncounter.Current);
+
+            Assert.True(townVisit.ForceVolunteers(Settlement.Find("village_E1_2")).IsEnabled);
+            Assert.Equal("5  |  0", Jab.Nov[TestGame.Get<Hero>("notable_pella")].ToString());
         }
 
         [Fact]

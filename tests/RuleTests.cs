@@ -18,11 +18,13 @@ namespace JusAdBellum.Tests
         private static float[][] Rows(params float[] row) => Enumerable.Repeat(row, 5).ToArray();
 
         [Fact]
-        public void CampaignStartRefusesABadDescriptor()
+        public void CampaignStartTakesSharesThatRoundAndRefusesABadDescriptor()
         {
             CultureDescriptor empire = Jab.descriptorList[0];
             try
             {
+                Jab.descriptorList[0] = new CultureDescriptor("Empire", EmpireTroops, Rows(0f, 0f, 0.02f, 0.53f, 0.45f));
+                TestGame.Start();
                 Jab.descriptorList[0] = new CultureDescriptor("Empire", EmpireTroops, Rows(0.5f, 0.25f, 0f, 0f, 0f));
                 Assert.StartsWith("disposition does not equal 1", Assert.Throws<Exception>(() => TestGame.Start()).Message);
                 Jab.descriptorList[0] = new CultureDescriptor("Empire", EmpireTroops.Take(4).Append("imperial_no_such_troop").ToArray(), Rows(0.5f, 0f, 0f, 0f, 0.5f));
@@ -37,13 +39,14 @@ namespace JusAdBellum.Tests
         }
 
         [Fact]
-        public void ForceVolunteersStaysDisabledWhenNoNotableHasBothPools()
+        public void ForceVolunteersStaysDisabledWhenNoNotableHasRecruits()
         {
             TestGame.Start();
+            Jab.Nov[TestGame.Get<Hero>("notable_pella")].pesants = 0;
             MenuCallbackArgs option = Campaign.Current.GetCampaignBehavior<PlayerTownVisitCampaignBehavior>().ForceVolunteers(Settlement.Find("village_E1_2"));
             Assert.False(option.IsEnabled);
             Assert.Equal("There are no recruits right now.", option.Tooltip.ToString());
-            Assert.Equal("8  |  0", Jab.Nov[TestGame.Get<Hero>("notable_pella")].ToString());
+            Assert.Equal("0  |  0", Jab.Nov[TestGame.Get<Hero>("notable_pella")].ToString());
             Assert.Equal(5, MobileParty.MainParty.MemberRoster.TotalManCount);
         }
 

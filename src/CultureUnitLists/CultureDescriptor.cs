@@ -69,7 +69,7 @@ namespace JusAdBellum.CultureUnitLists
         /// </summary>
         public CharacterObject GetRecruitForNPCParty(MobileParty party, Hero notable, bool isTown)
         {
-            Clan clan = party.LeaderHero.Clan;
+            Clan clan = party.LeaderHero?.Clan ?? party.CurrentSettlement.OwnerClan;
             UnitType type = (UnitType)WeightedRandom.GetNumberWeighted(GetDispositionForClan(clan.Tier, clan.Culture));
             Volunteers pool = Jab.Nov[notable];
             if (type == UnitType.NobleUnit)

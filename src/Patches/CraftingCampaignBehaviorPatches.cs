@@ -21,9 +21,9 @@ namespace JusAdBellum.Patches
             CharacterObject unit = noble.Culture.BasicTroop;
             for (int i = 0; i < tier; i++)
             {
-                // Stops early when a troop has no upgrade list, so the result can sit below the
+                // Stops early when a troop has no upgrade targets, so the result can sit below the
                 // requested tier.
-                if (unit.UpgradeTargets == null) break;
+                if (unit.UpgradeTargets == null || unit.UpgradeTargets.Length == 0) break;
                 unit = unit.UpgradeTargets.GetRandomElement();
             }
             noble.PartyBelongedTo.AddElementToMemberRoster(unit, 1, false);

@@ -70,11 +70,12 @@ namespace JusAdBellum.Patches
 
 
 
+            // A town without a garrison is left to the game's own adjustment.
+            if (__instance.GarrisonParty == null)
+                return true;
             // This is the wage room left for auto-recruitment. An unlimited wage, or a null
             // garrison, is treated as 10000.
             int num = __instance.GarrisonParty != null && !__instance.GarrisonParty.UnlimitedWage ? __instance.GarrisonParty.PaymentLimit - __instance.GarrisonParty.TotalWage : 10000;
-            // GarrisonParty is dereferenced here without a null check. The method therefore
-            // assumes the town has a garrison, even though the line above allows for none.
             int num2 = __instance.GarrisonParty.CurrentSettlement.Town.GarrisonChange;
             int num3 = __instance.GarrisonParty.CurrentSettlement.Town.GarrisonChangeAutoRecruitment;
             // The auto-recruitment share is taken out of the general change. That share is filled
@@ -243,17 +244,17 @@ namespace JusAdBellum.Patches
                             int i = 0;
                             {
                                 i = Jab.Nov[notable].pesants;
-                                // Probability is added up for each new slot, starting from the
-                                // current pool, until it passes maxProd or the pool reaches
+                                // Each new slot, starting from the current pool, is filled while
+                                // its probability reaches maxProd, until the pool reaches
                                 // MAX_PESANT_RECRUITS. The pool never shrinks in this step.
                                 for (; i < Jab.MAX_PESANT_RECRUITS; i++)
                                 {
                                     // The index passed to the game's production model is capped at
                                     // 5.
                                     int iLimited = i > 5 ? 5 : i;
-                                    probabilityFactor += Campaign.Current.Models.VolunteerProductionModel.GetDailyVolunteerProductionProbability(notable, iLimited, settlement);
+                                    probabilityFactor = Campaign.Current.Models.VolunteerProductionModel.GetDailyVolunteerProductionProbability(notable, iLimited, settlement);
                                     JL.LogUR($"probability factor: {probabilityFactor}");
-                                    if (probabilityFactor > maxProd)
+                                    if (probabilityFactor < maxProd)
                                     {
                                         break;
                                     }
@@ -303,7 +304,7 @@ namespace JusAdBellum.Patches
                 {
                     if (hero.CanHaveRecruits)
                     {
-                        JL.LogAI($"NPC {mobileParty.LeaderHero.Name} start recruit from notable: {hero.Name}, pesants at start: {Jab.Nov[hero].pesants}, nobles at start: {Jab.Nov[hero].nobles}");
+                        JL.LogAI($"NPC {mobileParty.LeaderHero?.Name} start recruit from notable: {hero.Name}, pesants at start: {Jab.Nov[hero].pesants}, nobles at start: {Jab.Nov[hero].nobles}");
                         // Each notable gives at most MAX_PESANT_RECRUITS - 2 up to
                         // MAX_PESANT_RECRUITS - 1 troops, because the upper bound of the range is
                         // exclusive.
@@ -358,7 +359,7 @@ namespace JusAdBellum.Patches
                                 break;
                             }
                         }
-                        JL.LogAI($"NPC {mobileParty.LeaderHero.Name} recruited from notable: {hero.Name}, pesants left: {Jab.Nov[hero].pesants}, nobles left: {Jab.Nov[hero].nobles}");
+                        JL.LogAI($"NPC {mobileParty.LeaderHero?.Name} recruited from notable: {hero.Name}, pesants left: {Jab.Nov[hero].pesants}, nobles left: {Jab.Nov[hero].nobles}");
                     }
                 }
             }

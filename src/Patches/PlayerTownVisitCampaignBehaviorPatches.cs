@@ -22,9 +22,8 @@ namespace JusAdBellum.Patches
                 bool haveNovelsToStealArmsFrom = false;
                 foreach(Hero n in MobileParty.MainParty.CurrentSettlement.Notables)
                 {
-                    // Re-enables the option only when a notable still has both peasant and noble
-                    // recruits.
-                    if (Jab.Nov[n].pesants > 0 && Jab.Nov[n].nobles > 0)
+                    // Re-enables the option when a notable still has peasant or noble recruits.
+                    if (Jab.Nov[n].pesants > 0 || Jab.Nov[n].nobles > 0)
                     {
                         haveNovelsToStealArmsFrom = true;
                         break;

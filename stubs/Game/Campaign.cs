@@ -53,7 +53,10 @@ namespace TaleWorlds.CampaignSystem
         /// </summary>
         public CharacterObject GetBasicVolunteer(Hero sellerHero) => sellerHero.CurrentSettlement.IsVillage && sellerHero.Power >= 200 ? sellerHero.Culture.EliteBasicTroop : sellerHero.Culture.BasicTroop;
 
-        public float GetDailyVolunteerProductionProbability(Hero hero, int index, Settlement settlement) => 0.1f * (6 - index);
+        /// <summary>
+        /// Lower slots fill more often; a notable without power produces nothing.
+        /// </summary>
+        public float GetDailyVolunteerProductionProbability(Hero hero, int index, Settlement settlement) => 0.1f * (6 - index) * Math.Min(hero.Power, 100f) / 100f;
     }
 
     public class GameModels
@@ -140,7 +143,7 @@ namespace TaleWorlds.CampaignSystem
         {
             base.Deserialize(objectManager, node);
             Tier = (int)node.Attribute("tier");
-            UpgradeTargets = ((string)node.Attribute("upgrades"))?.Split(';').Select(objectManager.GetObject<CharacterObject>).ToArray();
+            UpgradeTargets = ((string)node.Attribute("upgrades") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries).Select(objectManager.GetObject<CharacterObject>).ToArray();
         }
     }
 
@@ -292,7 +295,7 @@ namespace TaleWorlds.CampaignSystem
         public void DailyGarrisonAdjustment()
         {
             if (GarrisonChange > 0)
-                GarrisonParty.MemberRoster.AddToCounts(Settlement.Culture.BasicTroop, GarrisonChange);
+                GarrisonParty?.MemberRoster.AddToCounts(Settlement.Culture.BasicTroop, GarrisonChange);
         }
 
         private void DesertOneTroopFromGarrison()

@@ -60,7 +60,7 @@ namespace TaleWorlds.Core
 
     public static class Extensions
     {
-        public static T GetRandomElement<T>(this IReadOnlyList<T> list) => list[MBRandom.RandomInt(0, list.Count)];
+        public static T GetRandomElement<T>(this IReadOnlyList<T> list) => list.Count > 0 ? list[MBRandom.RandomInt(0, list.Count)] : default;
     }
 }
 
