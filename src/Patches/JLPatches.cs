@@ -73,9 +73,9 @@ namespace JusAdBellum.Patches
             // A town without a garrison is left to the game's own adjustment.
             if (__instance.GarrisonParty == null)
                 return true;
-            // This is the wage room left for auto-recruitment. An unlimited wage, or a null
-            // garrison, is treated as 10000.
-            int num = __instance.GarrisonParty != null && !__instance.GarrisonParty.UnlimitedWage ? __instance.GarrisonParty.PaymentLimit - __instance.GarrisonParty.TotalWage : 10000;
+            // This is the wage room left for auto-recruitment. An unlimited wage is treated as
+            // 10000.
+            int num = !__instance.GarrisonParty.UnlimitedWage ? __instance.GarrisonParty.PaymentLimit - __instance.GarrisonParty.TotalWage : 10000;
             int num2 = __instance.GarrisonParty.CurrentSettlement.Town.GarrisonChange;
             int num3 = __instance.GarrisonParty.CurrentSettlement.Town.GarrisonChangeAutoRecruitment;
             // The auto-recruitment share is taken out of the general change. That share is filled
