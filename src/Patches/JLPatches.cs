@@ -65,8 +65,8 @@ namespace JusAdBellum.Patches
         {
 
             // DesertOneTroopFromGarrison is private, so it is reached through reflection. If the
-            // name is not found, dat is null and the Invoke calls throw.
-            var dat = typeof(Town).GetMethod("DesertOneTroopFromGarrison", BindingFlags.NonPublic | BindingFlags.Instance);
+            // name is not found, desertOneTroopFromGarrison is null and the Invoke calls throw.
+            var desertOneTroopFromGarrison = typeof(Town).GetMethod("DesertOneTroopFromGarrison", BindingFlags.NonPublic | BindingFlags.Instance);
 
 
 
@@ -75,82 +75,84 @@ namespace JusAdBellum.Patches
                 return true;
             // This is the wage room left for auto-recruitment. An unlimited wage is treated as
             // 10000.
-            int num = !__instance.GarrisonParty.UnlimitedWage ? __instance.GarrisonParty.PaymentLimit - __instance.GarrisonParty.TotalWage : 10000;
-            int num2 = __instance.GarrisonParty.CurrentSettlement.Town.GarrisonChange;
-            int num3 = __instance.GarrisonParty.CurrentSettlement.Town.GarrisonChangeAutoRecruitment;
+            int wageLimit = !__instance.GarrisonParty.UnlimitedWage ? __instance.GarrisonParty.PaymentLimit - __instance.GarrisonParty.TotalWage : 10000;
+            int garrisonChange = __instance.GarrisonParty.CurrentSettlement.Town.GarrisonChange;
+            int autoRecruitmentChange = __instance.GarrisonParty.CurrentSettlement.Town.GarrisonChangeAutoRecruitment;
             // The auto-recruitment share is taken out of the general change. That share is filled
             // from notable pools further down, not added directly.
-            num2 -= num3;
+            garrisonChange -= autoRecruitmentChange;
             int partySizeLimit = __instance.GarrisonParty.Party.PartySizeLimit;
             // A positive change is capped at the free space. For example, with a limit of 200, 195
             // members and a change of 10, only 5 troops are added.
-            if (num2 > 0 && num2 > partySizeLimit - __instance.GarrisonParty.Party.NumberOfAllMembers)
+            if (garrisonChange > 0 && garrisonChange > partySizeLimit - __instance.GarrisonParty.Party.NumberOfAllMembers)
             {
-                num2 = partySizeLimit - __instance.GarrisonParty.Party.NumberOfAllMembers;
+                garrisonChange = partySizeLimit - __instance.GarrisonParty.Party.NumberOfAllMembers;
             }
 
-            if (num2 < 0)
+            if (garrisonChange < 0)
             {
-                // Math.Abs is evaluated on every pass, but num2 stays the same, so this runs
-                // |num2| times. A roster that is already empty just skips the remaining passes.
-                for (var i = 0; i < Math.Abs(num2); i++)
+                // Math.Abs is evaluated on every pass, but garrisonChange stays the same, so this
+                // runs |garrisonChange| times. A roster that is already empty just skips the
+                // remaining passes.
+                for (var i = 0; i < Math.Abs(garrisonChange); i++)
                 {
                     if (__instance.GarrisonParty.MemberRoster.TotalManCount > 0)
                     {
-                        dat.Invoke(__instance, new object[] { });
+                        desertOneTroopFromGarrison.Invoke(__instance, new object[] { });
                         JL.LogAI($"Deserted one troop form garnison {__instance.Name}");
 
                     }
                 }
             }
-            else if (num2 > 0)
+            else if (garrisonChange > 0)
             {
                 // This direct growth comes from the culture's town recruit. It ignores the
                 // notables' pools.
-                __instance.GarrisonParty.MemberRoster.AddToCounts(Jab.CD[__instance.GarrisonParty.MapFaction.Culture].GetRecruitForTown(), num2, false, 0, 0, true, -1);
+                __instance.GarrisonParty.MemberRoster.AddToCounts(Jab.CD[__instance.GarrisonParty.MapFaction.Culture].GetRecruitForTown(), garrisonChange, false, 0, 0, true, -1);
             }
 
-            if (num3 > 0)
+            if (autoRecruitmentChange > 0)
             {
-                var dm = __instance.GarrisonParty.CurrentSettlement.OwnerClan.Leader;
+                var clanLeader = __instance.GarrisonParty.CurrentSettlement.OwnerClan.Leader;
                 // The clan leader is used as the recruiting hero. The pool totals of the town and
                 // its Normal-state villages decide how likely a recruit is.
-                int num4 = Helpers.SettlementHelper.NumberOfVolunteersCanBeRecruitedFrom(dm, __instance.GarrisonParty.CurrentSettlement, num);
+                int volunteerCount = Helpers.SettlementHelper.NumberOfVolunteersCanBeRecruitedFrom(clanLeader, __instance.GarrisonParty.CurrentSettlement, wageLimit);
                 foreach (Village village in __instance.GarrisonParty.CurrentSettlement.BoundVillages)
                 {
                     if (village.VillageState == Village.VillageStates.Normal)
                     {
-                        num4 += Helpers.SettlementHelper.NumberOfVolunteersCanBeRecruitedFrom(dm, village.Settlement, num);
+                        volunteerCount += Helpers.SettlementHelper.NumberOfVolunteersCanBeRecruitedFrom(clanLeader, village.Settlement, wageLimit);
                     }
                 }
-                // This picks a random point in [0, num4). Each notable then uses up one unit of it
-                // in turn. For example, num4 = 12 with a random value of 0.25 gives 3, so the
-                // third notable visited is picked. When num4 is 0 nobody is picked.
-                float num5 = MBRandom.RandomFloat * (float)num4;
-                foreach (Hero hero2 in __instance.GarrisonParty.CurrentSettlement.Notables)
+                // This picks a random point in [0, volunteerCount). Each notable then uses up one
+                // unit of it in turn. For example, volunteerCount = 12 with a random value of 0.25
+                // gives 3, so the third notable visited is picked. When volunteerCount is 0 nobody
+                // is picked.
+                float roll = MBRandom.RandomFloat * volunteerCount;
+                foreach (Hero notable in __instance.GarrisonParty.CurrentSettlement.Notables)
                 {
-                    if (num5 <= 0f)
+                    if (roll <= 0f)
                     {
                         break;
                     }
                     // Each notable counts as one unit, whatever the size of its pool. The pool
                     // sizes only scale the range of the roll.
-                    num5 -= 1f;
+                    roll -= 1f;
 
-                    if (num5 <= 0f)
+                    if (roll <= 0f)
                     {
                         CharacterObject characterObject;
                         // A notable that gets picked with an empty peasant pool gives nothing. The
                         // search still stops, so at most one troop is added per day.
-                        if (Jab.Nov[hero2].pesants > 0)
+                        if (Jab.Nov[notable].pesants > 0)
                         {
-                            characterObject = Jab.CD[hero2.Culture].GetRecruitForTown();
+                            characterObject = Jab.CD[notable.Culture].GetRecruitForTown();
                             __instance.GarrisonParty.MemberRoster.AddToCounts(characterObject, 1, false, 0, 0, true, -1);
                             // The cost is booked on the clan as auto-recruitment expenses, and the
                             // notable's pool goes down by one.
-                            dm.Clan.AutoRecruitmentExpenses += Campaign.Current.Models.PartyWageModel.GetTroopRecruitmentCost(characterObject, dm, false);
-                            Jab.Nov[hero2].pesants--;
-                            JL.LogAI($"Added one troop to garnison {__instance.Name}, notable: {hero2.Name}, pesants: {Jab.Nov[hero2].pesants}");
+                            clanLeader.Clan.AutoRecruitmentExpenses += Campaign.Current.Models.PartyWageModel.GetTroopRecruitmentCost(characterObject, clanLeader, false);
+                            Jab.Nov[notable].pesants--;
+                            JL.LogAI($"Added one troop to garnison {__instance.Name}, notable: {notable.Name}, pesants: {Jab.Nov[notable].pesants}");
 
                         }
                         break;
@@ -160,33 +162,33 @@ namespace JusAdBellum.Patches
 
                 // The villages are searched only if no town notable used up the roll. The same
                 // one-unit-per-notable rule applies there.
-                if (num5 > 0f)
+                if (roll > 0f)
                 {
                     foreach (Village village in __instance.GarrisonParty.CurrentSettlement.BoundVillages)
                     {
-                        if (num5 <= 0f)
+                        if (roll <= 0f)
                         {
                             break;
                         }
                         if (village.VillageState == Village.VillageStates.Normal)
                         {
-                            foreach (Hero hero3 in village.Settlement.Notables)
+                            foreach (Hero villageNotable in village.Settlement.Notables)
                             {
-                                if (num5 <= 0f)
+                                if (roll <= 0f)
                                 {
                                     break;
                                 }
-                                num5 -= 1f;
-                                if (num5 <= 0f)
+                                roll -= 1f;
+                                if (roll <= 0f)
                                 {
-                                    CharacterObject characterObject2;
-                                    if (Jab.Nov[hero3].pesants > 0)
+                                    CharacterObject characterObject;
+                                    if (Jab.Nov[villageNotable].pesants > 0)
                                     {
-                                        characterObject2 = Jab.CD[hero3.Culture].GetRecruitForTown();
-                                        __instance.GarrisonParty.MemberRoster.AddToCounts(characterObject2, 1, false, 0, 0, true, -1);
-                                        dm.Clan.AutoRecruitmentExpenses += Campaign.Current.Models.PartyWageModel.GetTroopRecruitmentCost(characterObject2, dm, false);
-                                        Jab.Nov[hero3].pesants--;
-                                        JL.LogAI($"Added one troop to garnison {__instance.Name}, notable: {hero3.Name}, pesants: {Jab.Nov[hero3].pesants}");
+                                        characterObject = Jab.CD[villageNotable.Culture].GetRecruitForTown();
+                                        __instance.GarrisonParty.MemberRoster.AddToCounts(characterObject, 1, false, 0, 0, true, -1);
+                                        clanLeader.Clan.AutoRecruitmentExpenses += Campaign.Current.Models.PartyWageModel.GetTroopRecruitmentCost(characterObject, clanLeader, false);
+                                        Jab.Nov[villageNotable].pesants--;
+                                        JL.LogAI($"Added one troop to garnison {__instance.Name}, notable: {villageNotable.Name}, pesants: {Jab.Nov[villageNotable].pesants}");
                                     }
                                     break;
                                 }
@@ -200,10 +202,10 @@ namespace JusAdBellum.Patches
             // whole number at random.
             if (__instance.GarrisonParty.Party.NumberOfAllMembers > partySizeLimit)
             {
-                int num6 = MBRandom.RoundRandomized((float)(__instance.GarrisonParty.Party.NumberOfAllMembers - partySizeLimit) * 0.2f);
-                for (int k = 0; k < num6; k++)
+                int deserters = MBRandom.RoundRandomized((__instance.GarrisonParty.Party.NumberOfAllMembers - partySizeLimit) * 0.2f);
+                for (int k = 0; k < deserters; k++)
                 {
-                    dat.Invoke(__instance, new object[] { });
+                    desertOneTroopFromGarrison.Invoke(__instance, new object[] { });
                     JL.LogAI($"Deserted one troop form garnison {__instance.Name}");
                 }
             }
@@ -295,10 +297,9 @@ namespace JusAdBellum.Patches
         [HarmonyPatch("GetRecruitActionsForParty")]
         static private bool GetRecruitActionsForPartyPatch(RecruitmentCampaignBehavior __instance, MobileParty mobileParty, Settlement settlement, float probabilityMulticator = 1f)
         {
-            // num is the number of free slots. The check below lets recruiting go ahead while the
-            // party is not full.
-            int num = mobileParty.LimitedPartySize - mobileParty.Party.NumberOfAllMembers;
-            if ((mobileParty.Party.NumberOfAllMembers + 0.5f) / (float)mobileParty.LimitedPartySize <= 1f)
+            // The check below lets recruiting go ahead while the party is not full.
+            int freeSlots = mobileParty.LimitedPartySize - mobileParty.Party.NumberOfAllMembers;
+            if ((mobileParty.Party.NumberOfAllMembers + 0.5f) / mobileParty.LimitedPartySize <= 1f)
             {
                 foreach (Hero hero in settlement.Notables)
                 {
@@ -309,12 +310,12 @@ namespace JusAdBellum.Patches
                         // MAX_PESANT_RECRUITS - 1 troops, because the upper bound of the range is
                         // exclusive.
                         var maxRecruits = MBRandom.RandomInt(Jab.MAX_PESANT_RECRUITS - 2, Jab.MAX_PESANT_RECRUITS);
-                        while (num > 0)
+                        while (freeSlots > 0)
                         {
-                            float num2 = MBRandom.RandomFloat;
+                            float roll = MBRandom.RandomFloat;
                             // Every pick has to pass the probability roll again. The first roll
                             // that fails ends this notable's turn.
-                            if (num2 < probabilityMulticator && maxRecruits > 0)
+                            if (roll < probabilityMulticator && maxRecruits > 0)
                             {
                                 maxRecruits--;
                                 // A null result means this notable has nothing suitable left, and
@@ -347,7 +348,7 @@ namespace JusAdBellum.Patches
                                             });
 
                                     }
-                                    num--;
+                                    freeSlots--;
                                 }
                                 else
                                 {
