@@ -28,25 +28,25 @@ namespace JusAdBellum.Patches
             // Nobles are counted only when the hero's culture matches the settlement's and Jab.CD
             // allows NPC noble recruitment. Peasants are always counted.
             var ret = 0;
-            var emp = hero.Culture == settlement.Culture;
-            var nobCan = Jab.CD[hero.Culture].CanNPCRecruitNobleUnits(hero, settlement.Culture);
-            if (emp && nobCan)
+            var sameCulture = hero.Culture == settlement.Culture;
+            var canRecruitNobles = Jab.CD[hero.Culture].CanNPCRecruitNobleUnits(hero, settlement.Culture);
+            if (sameCulture && canRecruitNobles)
             {
-                foreach (var noble in settlement.Notables)
+                foreach (var notable in settlement.Notables)
                 {
                     // The wage check uses the culture's noble unit tier. A negative wageLimit
                     // means there is no limit.
                     if (wageLimit < 0 || Campaign.Current.Models.PartyWageModel.GetCharacterWage(Jab.CD[settlement.Culture].GetUnitFromTier(UnitType.NobleUnit).Tier) < wageLimit)
-                        ret += Jab.Nov[noble].nobles;
+                        ret += Jab.Nov[notable].nobles;
                 }
             }
 
-            foreach (var pes in settlement.Notables)
+            foreach (var notable in settlement.Notables)
             {
                 // Peasants are priced as tier 4 for the wage check. A notable's peasants count in
                 // full or not at all.
                 if (wageLimit < 0 || Campaign.Current.Models.PartyWageModel.GetCharacterWage(4) < wageLimit)
-                    ret += Jab.Nov[pes].pesants;
+                    ret += Jab.Nov[notable].pesants;
             }
 
             __result = ret;
