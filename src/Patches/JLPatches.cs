@@ -377,7 +377,7 @@ namespace JusAdBellum.Patches
         {
             JL.Log(JLT.TutorialPatches, $"PrepareRecruitOptionForTutorialPrefix");
             var hero = Settlement.CurrentSettlement.Notables.First();
-            Jab.Nov[hero].pesants = 8;
+            Jab.Nov[hero].pesants = Jab.MAX_PESANT_RECRUITS;
             Jab.CD[Settlement.CurrentSettlement.Culture].PrepareTutorialUnits();
         }
         [HarmonyPostfix]
