@@ -19,17 +19,17 @@ namespace JusAdBellum.Patches
             // left as the original set it.
             if (args.Tooltip != null && args.Tooltip.Equals("{=7Bgs5A16}There are no recruits right now."))
             {
-                bool haveNovelsToStealArmsFrom = false;
+                bool notableHasRecruits = false;
                 foreach(Hero n in MobileParty.MainParty.CurrentSettlement.Notables)
                 {
                     // Re-enables the option when a notable still has peasant or noble recruits.
                     if (Jab.Nov[n].pesants > 0 || Jab.Nov[n].nobles > 0)
                     {
-                        haveNovelsToStealArmsFrom = true;
+                        notableHasRecruits = true;
                         break;
                     }
                 }
-                if(haveNovelsToStealArmsFrom)
+                if(notableHasRecruits)
                 {
                     args.IsEnabled = true;
                     args.Tooltip = null;
