@@ -4,12 +4,10 @@ using TaleWorlds.CampaignSystem.SandBox.CampaignBehaviors;
 using TaleWorlds.Core;
 using TaleWorlds.CampaignSystem.GameMenus;
 using TaleWorlds.Library;
-using HarmonyLib;
-using JusAdBellum.Patches;
 
 namespace JusAdBellum.Patches
 {
-    [HarmonyPatch(typeof(TaleWorlds.CampaignSystem.SandBox.CampaignBehaviors.CraftingCampaignBehavior))]
+    [HarmonyPatch(typeof(CraftingCampaignBehavior))]
     internal class CraftingCampaignBehaviorPatches
     {
         /// <summary>
