@@ -114,7 +114,6 @@ namespace JusAdBellum.Extensions
         [TaleWorlds.Library.CommandLineFunctionality.CommandLineArgumentFunction("routeLogs", "jas")]
         public static string RouteLogging(System.Collections.Generic.List<string> args)
         {
-            string result = "success";
             string input = "";
             try
             {
@@ -130,7 +129,7 @@ namespace JusAdBellum.Extensions
             if (!Enum.TryParse(input, out LogRouting route))
                 return "wrong enum value " + input;
             RouteTo = route;
-            return result;
+            return "success";
         }
     }
 }
