@@ -74,7 +74,7 @@ namespace JusAdBellum.Tests
         private static T Behavior<T>() => Campaign.Current.GetCampaignBehavior<T>();
 
         [Fact]
-        public void J1_ModuleLoadDeletesTheOldLogRoutesHarmonysLogAndAppliesEveryPatch()
+        public void ModuleLoadDeletesTheOldLogRoutesHarmonysLogAndAppliesEveryPatch()
         {
             TestGame.Start();
             Assert.DoesNotContain("old session", TestGame.Log());
@@ -86,7 +86,7 @@ namespace JusAdBellum.Tests
         }
 
         [Fact]
-        public void J2_CampaignStartGivesEveryNotableAPoolAndBuildsEveryDescriptor()
+        public void CampaignStartGivesEveryNotableAPoolAndBuildsEveryDescriptor()
         {
             TestGame.Start();
             List<Hero> notables = MBObjectManager.Instance.GetObjectTypeList<Hero>().Where(h => h.IsNotable).ToList();
@@ -97,7 +97,7 @@ namespace JusAdBellum.Tests
         }
 
         [Fact]
-        public void J3_DailyGrowthFillsPoolsAndNoblesOnlyForEliteNotablesOutsideRebellion()
+        public void DailyGrowthFillsPoolsAndNoblesOnlyForEliteNotablesOutsideRebellion()
         {
             TestGame.Start();
             Hero powerless = TestGame.Get<Hero>("notable_town_2");
@@ -120,7 +120,7 @@ namespace JusAdBellum.Tests
         }
 
         [Fact]
-        public void J4_VolunteerCountAddsNoblesForTheSameCultureAndAppliesTheWageLimit()
+        public void VolunteerCountAddsNoblesForTheSameCultureAndAppliesTheWageLimit()
         {
             TestGame.Start();
             Settlement olvia = Settlement.Find("village_E1_1");
@@ -133,7 +133,7 @@ namespace JusAdBellum.Tests
         }
 
         [Fact]
-        public void J5_LordsRecruitTheirCulturesTroopsFromNotablesPools()
+        public void LordsRecruitTheirCulturesTroopsFromNotablesPools()
         {
             TestGame.Start();
             MobileParty party = TestGame.Get<MobileParty>("party_empire_6");
@@ -148,7 +148,7 @@ namespace JusAdBellum.Tests
         }
 
         [Fact]
-        public void J6_GarrisonGrowsRecruitsFromPeasantPoolsAtTheOwnersCostAndDesertsOverItsLimit()
+        public void GarrisonGrowsRecruitsFromPeasantPoolsAtTheOwnersCostAndDesertsOverItsLimit()
         {
             TestGame.Start();
             TroopRoster garrison = Settlement.Find("town_E1").Town.GarrisonParty.MemberRoster;
@@ -174,7 +174,7 @@ namespace JusAdBellum.Tests
         }
 
         [Fact]
-        public void J7_ForcingVolunteersTakesNoblesThenTierTwoUnitsUpToThreeANotable()
+        public void ForcingVolunteersTakesNoblesThenTierTwoUnitsUpToThreeANotable()
         {
             TestGame.Start();
             Settlement olvia = Settlement.Find("village_E1_1");
@@ -196,7 +196,7 @@ namespace JusAdBellum.Tests
         }
 
         [Fact]
-        public void J8_CraftingOrderGivesTheNobleATroopTierStepsAboveTheBasicTroop()
+        public void CraftingOrderGivesTheNobleATroopTierStepsAboveTheBasicTroop()
         {
             TestGame.Start();
             Hero noble = TestGame.Get<Hero>("lord_empire_4");
@@ -207,7 +207,7 @@ namespace JusAdBellum.Tests
         }
 
         [Fact]
-        public void J9_TutorialOffersTheCulturesUnitsAndItsEndEmptiesTheSlots()
+        public void TutorialOffersTheCulturesUnitsAndItsEndEmptiesTheSlots()
         {
             TestGame.Start();
             Hero notable = TestGame.Get<Hero>("notable_tutorial");
@@ -223,7 +223,7 @@ namespace JusAdBellum.Tests
         }
 
         [Fact]
-        public void J10_SaveAndLoadRestoreThePools()
+        public void SaveAndLoadRestoreThePools()
         {
             TestGame.Start();
             string saveFile = BasePath.Name + "test.sav";
@@ -238,7 +238,7 @@ namespace JusAdBellum.Tests
         }
 
         [Fact]
-        public void J11_GameEndClearsPoolsAndDescriptorsAndTheNextCampaignRebuildsThem()
+        public void GameEndClearsPoolsAndDescriptorsAndTheNextCampaignRebuildsThem()
         {
             TestGame.Start();
             Campaign.End();
@@ -250,7 +250,7 @@ namespace JusAdBellum.Tests
         }
 
         [Fact]
-        public void J12_ConsoleRoutesTheModsLogToTheScreenNowhereOrTheFile()
+        public void ConsoleRoutesTheModsLogToTheScreenNowhereOrTheFile()
         {
             TestGame.Start();
             Action routeAndRestart(string route) => () =>
