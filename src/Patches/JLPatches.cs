@@ -64,15 +64,15 @@ namespace JusAdBellum.Patches
         static private bool DailyGarrisonAdjustmentPatch(Town __instance)
         {
 
+            // A town without a garrison is left to the game's own adjustment.
+            if (__instance.GarrisonParty == null)
+                return true;
             // DesertOneTroopFromGarrison is private, so it is reached through reflection. If the
             // name is not found, desertOneTroopFromGarrison is null and the Invoke calls throw.
             var desertOneTroopFromGarrison = typeof(Town).GetMethod("DesertOneTroopFromGarrison", BindingFlags.NonPublic | BindingFlags.Instance);
 
 
 
-            // A town without a garrison is left to the game's own adjustment.
-            if (__instance.GarrisonParty == null)
-                return true;
             // This is the wage room left for auto-recruitment. An unlimited wage is treated as
             // 10000.
             int wageLimit = !__instance.GarrisonParty.UnlimitedWage ? __instance.GarrisonParty.PaymentLimit - __instance.GarrisonParty.TotalWage : 10000;
